@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Forms;
+
+namespace KorektorKsef4Ins
+{
+    internal static class Program
+    {
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            Application.Run(new Form1());
+        }
+    }
+}
