@@ -1154,9 +1154,9 @@ namespace KorektorKsef4Ins
             });
 
             // tabLog
+            tabLog.Controls.Add(txtLog);
             tabLog.Controls.Add(pnlLogButtons);
             tabLog.Controls.Add(pnlAutoSave);
-            tabLog.Controls.Add(txtLog);
             tabLog.Name = "tabLog";
             tabLog.Text = "4. Log";
             tabLog.UseVisualStyleBackColor = true;
@@ -1227,8 +1227,8 @@ namespace KorektorKsef4Ins
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(960, 660);
             MinimumSize = new Size(820, 640);
-            Controls.Add(pnlBottom);
             Controls.Add(tabControl);
+            Controls.Add(pnlBottom);
             Font = new Font("Segoe UI", 9F);
             Name = "Form1";
             StartPosition = FormStartPosition.CenterScreen;
