@@ -54,7 +54,7 @@ namespace SqlServerStub
     {
         private const byte SqlBatch = 0x01, Rpc = 0x03, Reply = 0x04, Attention = 0x06,
             TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
-        private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        internal const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         private const byte TokenDone = 0xFD, TokenDoneProc = 0xFE, TokenDoneInProc = 0xFF;
         private const int SpExecuteSql = 10;
 
@@ -244,13 +244,21 @@ namespace SqlServerStub
 
             string statement = null;
             var parameters = new Dictionary<string, object>();
-            for (int i = 0; r.BaseStream.Position < p.Length; i++)
+            try
             {
-                var name = new string(r.ReadChars(r.ReadByte()));
-                r.ReadByte();                         // StatusFlags
-                var value = ReadValue(r);
-                if (i == 0) statement = (string)value;
-                else if (i > 1) parameters[name] = value;
+                for (int i = 0; r.BaseStream.Position < p.Length; i++)
+                {
+                    var name = new string(r.ReadChars(r.ReadByte()));
+                    r.ReadByte();                     // StatusFlags
+                    var value = ReadValue(r);
+                    if (i == 0) statement = (string)value;
+                    else if (i > 1) parameters[name] = value;
+                }
+            }
+            catch (NotSupportedException ex)
+            {
+                w.Fail(TokenDoneProc, ex.Message);
+                return;
             }
             Execute(w, statement, parameters, true);
         }
@@ -285,8 +293,7 @@ namespace SqlServerStub
             }
             catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
             {
-                w.Error(50000, 16, ex.Message);
-                w.Done(TokenDone, DoneError, 0);
+                w.Fail(TokenDone, ex.Message);
             }
         }
 
@@ -299,8 +306,7 @@ namespace SqlServerStub
             }
             catch (Exception ex) when (ex is SqliteException || ex is FormatException)
             {
-                w.Error(50000, 16, ex.Message);
-                w.Done(rpc ? TokenDoneProc : TokenDone, DoneError, 0);
+                w.Fail(rpc ? TokenDoneProc : TokenDone, ex.Message);
                 return;
             }
 
@@ -407,6 +413,13 @@ namespace SqlServerStub
         public void Done(byte token, ushort status, long rows)
         {
             Write(token); Write(status); Write((ushort)0); Write(rows);
+        }
+
+        /// <summary>A failed statement or request: ERROR (class 16) and DONE with the error bit.</summary>
+        public void Fail(byte doneToken, string message)
+        {
+            Error(50000, 16, message);
+            Done(doneToken, TdsSession.DoneError, 0);
         }
 
         public void Error(int number, byte severity, string message)
