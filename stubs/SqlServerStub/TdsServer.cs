@@ -186,15 +186,13 @@ namespace SqlServerStub
 
             if (user != _server.Login || Encoding.Unicode.GetString(password) != _server.Password)
             {
-                w.Error(18456, 14, $"Login failed for user '{user}'.");
-                w.Done(TokenDone, DoneError, 0);
+                w.Fail(TokenDone, $"Login failed for user '{user}'.", 18456, 14);
                 return false;
             }
             _db = _server.Catalog.Open(database);
             if (_db == null)
             {
-                w.Error(4060, 11, $"Cannot open database \"{database}\" requested by the login. The login failed.");
-                w.Done(TokenDone, DoneError, 0);
+                w.Fail(TokenDone, $"Cannot open database \"{database}\" requested by the login. The login failed.", 4060, 11);
                 return false;
             }
 
@@ -237,8 +235,7 @@ namespace SqlServerStub
             r.ReadUInt16();                           // OptionFlags
             if (!known)
             {
-                w.Error(2812, 16, "Only sp_executesql is served here.");
-                w.Done(TokenDoneProc, DoneError, 0);
+                w.Fail(TokenDoneProc, "Only sp_executesql is served here.", 2812);
                 return;
             }
 
@@ -415,14 +412,8 @@ namespace SqlServerStub
             Write(token); Write(status); Write((ushort)0); Write(rows);
         }
 
-        /// <summary>A failed statement or request: ERROR (class 16) and DONE with the error bit.</summary>
-        public void Fail(byte doneToken, string message)
-        {
-            Error(50000, 16, message);
-            Done(doneToken, TdsSession.DoneError, 0);
-        }
-
-        public void Error(int number, byte severity, string message)
+        /// <summary>A failed login, statement or request: ERROR and DONE with the error bit.</summary>
+        public void Fail(byte doneToken, string message, int number = 50000, byte severity = 16)
         {
             var text = Encoding.Unicode.GetBytes(message);
             var server = BVarchar("SqlServerStub");
@@ -431,6 +422,7 @@ namespace SqlServerStub
             Write(number); Write((byte)1); Write(severity);
             Write((ushort)message.Length); Write(text);
             Write(server); Write((byte)0); Write(1);
+            Done(doneToken, TdsSession.DoneError, 0);
         }
 
         /// <summary>COLMETADATA and ROWs; column types from the data (integers INTN, dates DATETIMN, bits BITN, the rest NVARCHAR).</summary>
