@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using KorektorKsef4Ins.Models;
 using KorektorKsef4Ins.Services;
@@ -51,16 +52,17 @@ namespace KorektorKsef4Ins.Tests
         [Fact]
         public void ConnectionStringFollowsTheAuthenticationAndDefaultsToMaster()
         {
-            var sql = new ConnectionSettings { ServerName = "srv", UseWindowsAuth = false, Login = "sa", Password = "p" }
-                .BuildConnectionString();
-            Assert.Contains("Database=master;", sql);
-            Assert.Contains("User ID=sa;Password=p;", sql);
-            Assert.DoesNotContain("Integrated Security", sql);
+            var sql = new SqlConnectionStringBuilder(new ConnectionSettings
+                { ServerName = "srv", UseWindowsAuth = false, Login = "sa", Password = "p" }.BuildConnectionString());
+            Assert.Equal("master", sql.InitialCatalog);
+            Assert.Equal(("sa", "p"), (sql.UserID, sql.Password));
+            Assert.False(sql.IntegratedSecurity);
 
-            var windows = new ConnectionSettings { ServerName = "srv", DatabaseName = "Firma" }.BuildConnectionString();
-            Assert.Contains("Database=Firma;", windows);
-            Assert.Contains("Integrated Security=SSPI;", windows);
-            Assert.DoesNotContain("User ID", windows);
+            var windows = new SqlConnectionStringBuilder(
+                new ConnectionSettings { ServerName = "srv", DatabaseName = "Firma" }.BuildConnectionString());
+            Assert.Equal("Firma", windows.InitialCatalog);
+            Assert.True(windows.IntegratedSecurity);
+            Assert.Equal("", windows.UserID);
         }
 
         [Fact]

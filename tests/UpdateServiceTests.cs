@@ -66,21 +66,15 @@ namespace KorektorKsef4Ins.Tests
         }
 
         [Fact]
-        public async Task InstallerIsDownloadedIntoTheTempFolderUnderItsOwnName()
+        public async Task InstallerIsDownloadedUnderItsOwnNameAndNotLaunchedWithoutAValidSignature()
         {
             await Assert.ThrowsAsync<Exception>(() => new UpdateService().DownloadAndRunInstallerAsync(" "));
 
             var dest = Path.Combine(Path.GetTempPath(), "KorektorKsef-Update", "setup_korektor-ksef.exe");
             File.Delete(dest);
-            try
-            {
-                Assert.Equal(dest, await new UpdateService().DownloadAndRunInstallerAsync(
-                    _address + "PosNgPortalApi/GtKsefFiles/setup_korektor-ksef.exe"));
-            }
-            catch (Exception ex) when (!(ex is HttpRequestException))
-            {
-                // Launching the placeholder may fail here; the download must have been written before that.
-            }
+            var refused = await Assert.ThrowsAsync<Exception>(() => new UpdateService().DownloadAndRunInstallerAsync(
+                _address + "PosNgPortalApi/GtKsefFiles/setup_korektor-ksef.exe"));
+            Assert.Contains("podpisu cyfrowego", refused.Message);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "PosNgPortalApi", "GtKsefFiles", "setup_korektor-ksef.exe")),
                 File.ReadAllBytes(dest));
         }

@@ -20,22 +20,24 @@ namespace KorektorKsef4Ins.Models
         public string BuildConnectionString(string database = null)
         {
             var dbName = string.IsNullOrEmpty(database) ? (string.IsNullOrEmpty(DatabaseName) ? "master" : DatabaseName) : database;
-            var sb = new System.Text.StringBuilder();
-            sb.Append("Server=").Append(ServerName).Append(";");
-            sb.Append("Database=").Append(dbName).Append(";");
-            sb.Append("MultipleActiveResultSets=True;");
-            sb.Append("Connection Timeout=30;");
-            sb.Append("TrustServerCertificate=True;");
+            var sb = new System.Data.SqlClient.SqlConnectionStringBuilder
+            {
+                DataSource = ServerName,
+                InitialCatalog = dbName,
+                MultipleActiveResultSets = true,
+                ConnectTimeout = 30,
+                TrustServerCertificate = true
+            };
 
             if (UseWindowsAuth)
             {
-                sb.Append("Integrated Security=SSPI;");
+                sb.IntegratedSecurity = true;
             }
             else
             {
-                sb.Append("User ID=").Append(Login).Append(";");
-                sb.Append("Password=").Append(Password).Append(";");
-                sb.Append("Persist Security Info=True;");
+                sb.UserID = Login;
+                sb.Password = Password;
+                sb.PersistSecurityInfo = true;
             }
             return sb.ToString();
         }

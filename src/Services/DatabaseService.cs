@@ -102,7 +102,7 @@ ORDER BY name", conn))
 
                             if (TryParseKsefNumber(rec.KolUwagi, out var ksef, out var data))
                             {
-                                if (string.Equals(ksef, rec.ParsedKsefNumber,
+                                if (string.Equals(ksef, SafeString(reader, "DOK_EOrNumerKsef"),
                                         StringComparison.OrdinalIgnoreCase))
                                     continue; // już poprawny
                                 rec.ParsedKsefNumber = ksef;

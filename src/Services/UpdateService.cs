@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 namespace KorektorKsef4Ins.Services
@@ -62,8 +63,8 @@ namespace KorektorKsef4Ins.Services
         }
 
         /// <summary>
-        /// Pobiera plik instalatora do <c>%TEMP%\KorektorKsef-Update</c> i uruchamia go
-        /// jako proces z elewacją UAC.
+        /// Pobiera plik instalatora do <c>%TEMP%\KorektorKsef-Update</c> i — tylko gdy ma ważny
+        /// podpis cyfrowy (Authenticode) — uruchamia go jako proces z elewacją UAC.
         /// </summary>
         public async Task<string> DownloadAndRunInstallerAsync(string fileUrl,
             Action<string> progress = null)
@@ -98,6 +99,9 @@ namespace KorektorKsef4Ins.Services
                 progress?.Invoke("Pobrano " + bytes.Length + " bajtów → " + dest);
             }
 
+            if (!HasValidSignature(dest))
+                throw new Exception("Instalator nie ma ważnego podpisu cyfrowego — nie został uruchomiony: " + dest);
+
             LaunchInstaller(dest, progress);
             return dest;
         }
@@ -122,6 +126,60 @@ namespace KorektorKsef4Ins.Services
             int idx = url.LastIndexOf('/');
             if (idx < 0) return null;
             return url.Substring(idx + 1);
+        }
+
+        /// <summary>
+        /// Sprawdza podpis Authenticode pliku przez WinVerifyTrust (łańcuch do zaufanego wystawcy).
+        /// Bez ważnego podpisu, lub gdy system nie ma wintrust.dll, zwraca false.
+        /// </summary>
+        private static bool HasValidSignature(string filePath)
+        {
+            var fileInfo = new WinTrustFileInfo { FilePath = filePath };
+            var data = new WinTrustData { File = Marshal.AllocHGlobal(Marshal.SizeOf(fileInfo)) };
+            Marshal.StructureToPtr(fileInfo, data.File, false);
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, data) == 0;
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(data.File, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(data.File);
+            }
+        }
+
+        /// <summary>WINTRUST_ACTION_GENERIC_VERIFY_V2.</summary>
+        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string FilePath;
+            public IntPtr FileHandle;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public int StructSize = Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr PolicyCallbackData, SipClientData;
+            public int UiChoice = 2;        // WTD_UI_NONE
+            public int RevocationChecks;    // WTD_REVOKE_NONE
+            public int UnionChoice = 1;     // WTD_CHOICE_FILE
+            public IntPtr File;             // WINTRUST_FILE_INFO*
+            public int StateAction;         // WTD_STATEACTION_IGNORE
+            public IntPtr StateData, UrlReference;
+            public int ProvFlags, UiContext;
+            public IntPtr SignatureSettings;
         }
 
         /// <summary>
