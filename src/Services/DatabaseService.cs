@@ -80,7 +80,6 @@ ORDER BY name", conn))
             var found = new List<DocumentRecord>();
 
             var interval = (int)(dateTo.Date - dateFrom.Date).TotalDays + 1;
-            var xxx = queries.CTEAddDaysForSearch;
 
             var sql = SqlBatchScript.WithDatabasePrefix(
                 queries.GetSearchQuery(), settings.DatabaseName);
@@ -92,7 +91,7 @@ ORDER BY name", conn))
                 using (var cmd = new SqlCommand(sql, conn))
                 {
                     cmd.CommandTimeout = DefaultCommandTimeoutSeconds;
-                    cmd.Parameters.Add("@days", SqlDbType.Int).Value = interval + xxx;
+                    cmd.Parameters.Add("@days", SqlDbType.Int).Value = interval + queries.AddDaysForSearch;
 
                     using (var reader = await cmd.ExecuteReaderAsync())
                     {

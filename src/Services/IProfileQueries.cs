@@ -15,6 +15,6 @@ namespace KorektorKsef4Ins.Services
         string GetUpdateQuery();
 
         /// <summary>Liczba dni dodawana do zakresu wyszukiwania.</summary>
-        int CTEAddDaysForSearch { get; }
+        int AddDaysForSearch { get; }
     }
 }

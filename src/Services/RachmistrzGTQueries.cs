@@ -6,7 +6,7 @@ namespace KorektorKsef4Ins.Services
     public class RachmistrzGTQueries : IProfileQueries
     {
         public string ProfileDisplayName => "Rachmistrz GT / Rewizor GT";
-        public int CTEAddDaysForSearch => 7;
+        public int AddDaysForSearch => 7;
 
         public string GetSearchQuery() => @"
 WITH [References] AS (
