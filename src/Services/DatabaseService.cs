@@ -222,18 +222,16 @@ ORDER BY name", conn))
                         if (string.IsNullOrEmpty(ksef))
                             continue;
 
-                        string serverNrKSeF = ksef;
-
                         try
                         {
                             foreach (string batch in txBatches)
                             {
                                 using (var cmd = new SqlCommand(batch, conn, tx))
                                 {
-                                    cmd.CommandTimeout = 60;
+                                    cmd.CommandTimeout = DefaultCommandTimeoutSeconds;
                                     cmd.Parameters.Clear();
                                     cmd.Parameters.Add("@id", SqlDbType.Int).Value = doc.RowId;
-                                    cmd.Parameters.Add("@ksef", SqlDbType.VarChar, 40).Value = serverNrKSeF;
+                                    cmd.Parameters.Add("@ksef", SqlDbType.VarChar, 40).Value = ksef;
                                     cmd.Parameters.Add("@data", SqlDbType.DateTime).Value = data;
 
                                     cmd.ExecuteNonQuery();
