@@ -154,9 +154,7 @@ ORDER BY name", conn))
             var match = UpdFileDateRegex.Match(kolUwagi);
             if (!match.Success) return false;
 
-            var dateStr = match.Groups[1].Value;
-            var d = dateStr.Substring(0, 8);
-            return DateTime.TryParseExact(d, "yyyyMMdd", CultureInfo.InvariantCulture,
+            return DateTime.TryParseExact(match.Groups[1].Value, "yyyyMMdd", CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out dataPliku);
         }
 
