@@ -20,7 +20,7 @@ namespace KorektorKsef4Ins.Services
         /// </summary>
         public void AppendLine(string text)
         {
-            var timestamp = $"[{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}]";
+            var timestamp = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}]";
             var line = timestamp + " " + text;
             lock (_sync) _buffer.AppendLine(line);
             LineAdded?.Invoke(this, line);
@@ -40,7 +40,7 @@ namespace KorektorKsef4Ins.Services
             if (string.IsNullOrWhiteSpace(fullPath))
                 throw new Exception("Nie wskazano ścieżki zapisu logu.");
 
-            var dir = System.IO.Path.GetDirectoryName(fullPath);
+            var dir = Path.GetDirectoryName(fullPath);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
 
